@@ -968,7 +968,7 @@ namespace NorlaVan
 							int pr = (int)(current_file.Length * 100 / current_file_length);
 							setStatus(null, pr);
 							// The .part file already holds the whole length, so the message is
-							// removed. The .part file is not renamed on this path.
+							// removed and the file gets its final name.
 							if (current_file.Length >= current_file_length) 
 							{
 								// all done
@@ -976,6 +976,8 @@ namespace NorlaVan
 								File.Delete(m.message_file_name);
 
 								current_file.Close();
+								File.Move(m.getFileName()+".part", m.getFileName());
+								this.Invoke(ListUpdateDelegate);
 
 								StartDownloading();
 
@@ -1394,6 +1396,10 @@ namespace NorlaVan
 
 		private void AlvaLin_KeyDown(object sender, System.Windows.Forms.KeyEventArgs e)
 		{
+			// The list's keys stop here: passed on to the focused service box as well, they are
+			// seen twice under Mono.
+			e.Handled = e.KeyCode == Keys.Up || e.KeyCode == Keys.Down || e.KeyCode == Keys.Left ||
+				e.KeyCode == Keys.Right || e.KeyCode == Keys.Return;
 			switch (e.KeyCode) 
 			{
 				case Keys.Down :
@@ -1722,6 +1728,7 @@ namespace NorlaVan
             this.cbService.Name = "cbService";
             this.cbService.Size = new System.Drawing.Size(149, 22);
             this.cbService.TabIndex = 1;
+            this.cbService.SelectedIndexChanged += new System.EventHandler(this.ListUpdate);
             // 
             // pictureBox1
             // 

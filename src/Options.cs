@@ -123,6 +123,7 @@ namespace NorlaVan
                         // Only the exact text "1" counts as true; "true" or " 1" read as false.
                         case "update-on-start": update_on_start = node.InnerText == "1"; break;
                         case "auto-update": auto_update= node.InnerText == "1"; break;
+                        case "allow-automatic-gprs": allow_automatic_GPRS = node.InnerText == "1"; break;
                         case "auto-update-minutes":
                                                     auto_update_minutes = int.Parse(node.InnerText); 
                                                     // Enforces a floor of five minutes, so a stored
@@ -164,6 +165,7 @@ namespace NorlaVan
                             break;
 
                         case "download-folder": download_folder = node.InnerText; break;
+                        case "service-url": service_url = node.InnerText; break;
                     }
                 }
             }
@@ -221,6 +223,14 @@ namespace NorlaVan
 
                     element = xml.CreateElement("auto-update-minutes");
                     element.InnerText = auto_update_minutes.ToString();                    
+                    root.AppendChild(element);
+
+                    element = xml.CreateElement("allow-automatic-gprs");
+                    element.InnerText = allow_automatic_GPRS ? "1" : "0";
+                    root.AppendChild(element);
+
+                    element = xml.CreateElement("service-url");
+                    element.InnerText = service_url;
                     root.AppendChild(element);
 
 

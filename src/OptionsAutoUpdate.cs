@@ -148,12 +148,9 @@ namespace NorlaVan
       } catch (Exception) { }
     }
 
-    /// <summary>
-    /// Unlike the other handlers this one does not call Options.flash(), so the value is written
-    /// only when another setting change flushes Options.
-    /// </summary>
     private void chAllowGPRS_CheckStateChanged(object sender, System.EventArgs e) {
       Options.allow_automatic_GPRS = chAllowGPRS.Checked;
+      Options.flash();
     }
 
     private void menuItem1_Click(object sender, System.EventArgs e) {

@@ -238,7 +238,7 @@ namespace NorlaVan {
         foreach(entry item in words) {
           // Tags were marked with a leading NUL by run(), so text that merely looks like a tag
           // cannot be mistaken for one.
-          if (item.word.StartsWith("\x00")) {
+          if (item.word.StartsWith("\x00", StringComparison.Ordinal)) {
             switch(item.word) {
             case "\x00<b>":
               cf = fb;
@@ -460,7 +460,7 @@ namespace NorlaVan {
         lock (this) {
 
             foreach (entry item in words) {
-                if (item.word.StartsWith("\x00")) {
+                if (item.word.StartsWith("\x00", StringComparison.Ordinal)) {
                     switch (item.word) {
                     case "\x00<b>":
                         cf = fb;
@@ -534,9 +534,15 @@ namespace NorlaVan {
         g.Dispose();
     }
     private void onResize(object sender, System.EventArgs e) {
-      // A new off-screen buffer is made for each size; the old one is not disposed.
-      offScreen = new Bitmap(Width, Height);
+      // A new off-screen buffer is made for each size, at least 1x1 as the control is sized one
+      // side at a time; the old one is not disposed.
+      offScreen = new Bitmap(Math.Max(Width, 1), Math.Max(Height, 1));
       refreshLayout();
+    }
+    
+    // The arrow keys scroll the text, so they reach onKeyDown.
+    protected override bool IsInputKey(Keys keyData) {
+      return true;
     }
     
     private void onKeyDown(object sender, System.Windows.Forms.KeyEventArgs e) {

@@ -1,0 +1,57 @@
+using System.Collections;
+using System.IO;
+using System.Windows.Forms;
+using Xunit;
+
+namespace NorlaVan.Tests
+{
+	public class ListTests : ProgramTest
+	{
+		[Fact]
+		public void StoredIssueIsListedAndItsDeleteActionRemovesIt()
+		{
+			Settings("", "City News=1");
+			string file = WriteIssue();
+			AlvaLin main = StartMain();
+			Panel rows = Field<Panel>(main, "pMainScroll");
+			ItemControl row = (ItemControl)rows.Controls[0];
+			Assert.Equal(new object[] { 1, "Test Times", "05-Mar-26" }, new object[] { rows.Controls.Count, row.line1, row.line2 });
+
+			ArrayList texts = new ArrayList();
+			using (new Driver().Answer("Yes", texts))
+			{
+				Key(main, Keys.Left);	// from view, round to delete
+				Key(main, Keys.Return);
+			}
+			Assert.Equal("Are you sure you want to delete 'Test Times' 05-Mar-26 ?", texts[0]);
+			Assert.False(File.Exists(file));
+			Assert.Equal(0, rows.Controls.Count);
+		}
+
+		[Fact]
+		public void QueuedIssueComesFirstAndIsDroppedByItsOnlyAction()
+		{
+			Settings("", "City News=1");
+			WriteIssue();
+			Options.init();
+			Message m = new Message();
+			m.id = 7;
+			m.service_name = "City News";
+			m.parameters["title"] = "City Daily";
+			m.parameters["issue-id"] = "CTDL2026121200000000011001";
+			m.message_file_name = Path.Combine(Options.queue_folder, "7.xml");
+			m.flash();
+			Options.services.Clear();
+
+			AlvaLin main = StartMain();
+			Panel rows = Field<Panel>(main, "pMainScroll");
+			ItemControl row = (ItemControl)rows.Controls[0];
+			Assert.Equal(new object[] { 2, "City Daily", "12-Dec-26 Waiting..." }, new object[] { rows.Controls.Count, row.line1, row.line2 });
+
+			using (new Driver().Answer("Yes", new ArrayList()))
+				Key(main, Keys.Return);
+			Assert.False(File.Exists(m.message_file_name));
+			Assert.Equal("Test Times", ((ItemControl)rows.Controls[0]).line1);
+		}
+	}
+}
