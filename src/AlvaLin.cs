@@ -1396,8 +1396,7 @@ namespace NorlaVan
 
 		private void AlvaLin_KeyDown(object sender, System.Windows.Forms.KeyEventArgs e)
 		{
-			// The list's keys stop here: passed on to the focused service box as well, they are
-			// seen twice under Mono.
+			// The list's keys stop here; the focused service box would take them as well.
 			e.Handled = e.KeyCode == Keys.Up || e.KeyCode == Keys.Down || e.KeyCode == Keys.Left ||
 				e.KeyCode == Keys.Right || e.KeyCode == Keys.Return;
 			switch (e.KeyCode) 
@@ -1724,6 +1723,7 @@ namespace NorlaVan
             // 
             // cbService
             // 
+            this.cbService.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this.cbService.Location = new System.Drawing.Point(24, 1);
             this.cbService.Name = "cbService";
             this.cbService.Size = new System.Drawing.Size(149, 22);
