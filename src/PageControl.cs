@@ -65,8 +65,8 @@ namespace NorlaVan
 
 		public void ScrollUp()    { ScrollBy(0, -Height / 2); }
 		public void ScrollDown()  { ScrollBy(0, Height / 2); }
-		public void ScrollLeft()  { if (zoom_mode) ScrollBy(-Width / 2, 0); }
-		public void ScrollRight() { if (zoom_mode) ScrollBy(Width / 2, 0); }
+		public void ScrollLeft()  { ScrollBy(-Width / 2, 0); }
+		public void ScrollRight() { ScrollBy(Width / 2, 0); }
 
 		// the page's size as it is shown
 		Size PageSize()
@@ -76,12 +76,12 @@ namespace NorlaVan
 			return new Size(Width, image.Height * Width / image.Width);
 		}
 
+		// keeps the view inside the page; fitted to the width, the page has no horizontal offset
 		void ScrollBy(int dx, int dy)
 		{
 			Size s = PageSize();
 			x_offset = Math.Max(0, Math.Min(x_offset + dx, s.Width - Width));
 			y_offset = Math.Max(0, Math.Min(y_offset + dy, s.Height - Height));
-			if (!zoom_mode) x_offset = 0;
 			Invalidate();
 		}
 

@@ -21,7 +21,7 @@ namespace NorlaVan.Tests
 		[Fact]
 		public void OnlineOpensTheBrowserOnTheServicesAddress()
 		{
-			Settings("", "City News=1");
+			Settings("City News=1");
 			AlvaLin main = StartMain();
 			Assert.Equal("http://web.example/CityNews",
 				Started("iexplore", () => Field<MenuItem>(main, "menuOnLine").MenuItems[0].PerformClick()));
@@ -30,7 +30,7 @@ namespace NorlaVan.Tests
 		[Fact]
 		public void ViewOnlineOpensThePlayerOnTheIssue()
 		{
-			Settings("", "City News=1");
+			Settings("City News=1");
 			WriteIssue();
 			AlvaLin main = StartMain();
 			Key(main, Keys.Right);
@@ -41,7 +41,7 @@ namespace NorlaVan.Tests
 		[Fact]
 		public void SpeechOpensThePlayerOnTheArticle()
 		{
-			Settings("", "City News=1");
+			Settings("City News=1");
 			WriteIssue();
 			AlvaLin main = StartMain();
 			string line = Started("wmplayer", () =>

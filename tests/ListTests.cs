@@ -10,7 +10,7 @@ namespace NorlaVan.Tests
 		[Fact]
 		public void StoredIssueIsListedAndItsDeleteActionRemovesIt()
 		{
-			Settings("", "City News=1");
+			Settings("City News=1");
 			string file = WriteIssue();
 			AlvaLin main = StartMain();
 			Panel rows = Field<Panel>(main, "pMainScroll");
@@ -25,13 +25,13 @@ namespace NorlaVan.Tests
 			}
 			Assert.Equal("Are you sure you want to delete 'Test Times' 05-Mar-26 ?", texts[0]);
 			Assert.False(File.Exists(file));
-			Assert.Equal(0, rows.Controls.Count);
+			Assert.Empty(rows.Controls);
 		}
 
 		[Fact]
 		public void QueuedIssueComesFirstAndIsDroppedByItsOnlyAction()
 		{
-			Settings("", "City News=1");
+			Settings("City News=1");
 			WriteIssue();
 			Options.init();
 			Message m = new Message();

@@ -11,7 +11,7 @@ namespace NorlaVan.Tests
 		[Fact]
 		public void ViewShowsTheFirstPageAndTurnsToTheNext()
 		{
-			Settings("", "City News=1");
+			Settings("City News=1");
 			string file = WriteIssue();
 			AlvaLin main = StartMain();
 			ArrayList colours = new ArrayList();
@@ -43,7 +43,7 @@ namespace NorlaVan.Tests
 		[Fact]
 		public void ArticleGivesTheTextViewerItsTextAndTheRegionsImage()
 		{
-			Settings("", "City News=1");
+			Settings("City News=1");
 			WriteIssue();
 			AlvaLin main = StartMain();
 			ArrayList seen = new ArrayList();

@@ -26,7 +26,7 @@ namespace NorlaVan.Tests
 	{
 		protected static string program_folder = Path.GetDirectoryName(typeof(Options).Assembly.Location);
 		protected static string settings_file = Path.Combine(program_folder, "AlvaLin.properties");
-		protected DeliveryService stand_in;
+		DeliveryService stand_in;
 		protected string url;
 		protected string downloads = Path.Combine(Path.GetTempPath(), "alvalin-" + Guid.NewGuid().ToString("N"));
 
@@ -56,9 +56,9 @@ namespace NorlaVan.Tests
 
 		/// <summary>
 		/// Writes the settings file: the stand-in's address, the download folder, the given
-		/// "name=activation number" services of the stand-in's user "family", and the extra elements.
+		/// "name=activation number" services of the stand-in's user "family".
 		/// </summary>
-		protected void Settings(string extra, params string[] services)
+		protected void Settings(params string[] services)
 		{
 			string s = "";
 			foreach (string service in services)
@@ -71,7 +71,7 @@ namespace NorlaVan.Tests
 				"<download-folder>" + downloads + "</download-folder><my-country/><max-issues-to-store>32</max-issues-to-store>" +
 				"<max-issues-at-once>5</max-issues-at-once><update-on-start>0</update-on-start><auto-update>0</auto-update>" +
 				"<auto-update-minutes>120</auto-update-minutes><allow-automatic-gprs>1</allow-automatic-gprs>" +
-				extra + "<services>" + s + "</services></properies>");
+				"<services>" + s + "</services></properies>");
 			Options.services.Clear();
 		}
 

@@ -10,7 +10,7 @@ namespace NorlaVan.Tests
 		[Fact]
 		public void RegisteringStoresTheServiceWithItsActivationNumber()
 		{
-			Settings("");
+			Settings();
 			AlvaLin main = StartMain();
 			ArrayList texts = new ArrayList();
 			using (new Driver()
@@ -43,7 +43,7 @@ namespace NorlaVan.Tests
 		public void DeauthorizingUnregistersAndRemovesTheService()
 		{
 			string activation = Register("City News");
-			Settings("", "City News=" + activation);
+			Settings("City News=" + activation);
 			AlvaLin main = StartMain();
 			ArrayList texts = new ArrayList();
 			using (new Driver()

@@ -17,7 +17,7 @@ namespace NorlaVan.Tests
 		[Fact]
 		public void DownloadOptionsAreStoredAndRefusedValuesKeepTheEarlierOne()
 		{
-			Settings("<max-issues-to-store>9</max-issues-to-store>");
+			Settings();
 			AlvaLin main = StartMain();
 			using (new Driver().When<OptionsDownloadForm>(f =>
 			{
@@ -37,7 +37,7 @@ namespace NorlaVan.Tests
 		[Fact]
 		public void AutoUpdateOptionsAreStoredAndRefusedValuesKeepTheEarlierOne()
 		{
-			Settings("");
+			Settings();
 			AlvaLin main = StartMain();
 			using (new Driver().When<OptionsAutoUpdate>(f =>
 			{

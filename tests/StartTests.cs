@@ -8,7 +8,7 @@ namespace NorlaVan.Tests
 		[Fact]
 		public void MainWindowListsTheServicesOfTheSettingsFile()
 		{
-			Settings("", "City News=1", "Country Press=2");
+			Settings("City News=1", "Country Press=2");
 			AlvaLin main = StartMain();
 
 			ComboBox box = Field<ComboBox>(main, "cbService");
@@ -20,11 +20,11 @@ namespace NorlaVan.Tests
 		[Fact]
 		public void ListShowsTheIssuesOfTheServiceChosenInTheBox()
 		{
-			Settings("", "City News=1", "Country Press=2");
+			Settings("City News=1", "Country Press=2");
 			WriteIssue();
 			AlvaLin main = StartMain();
 			Panel rows = Field<Panel>(main, "pMainScroll");
-			Assert.Equal(0, rows.Controls.Count);	// the last service is chosen at start
+			Assert.Empty(rows.Controls);	// the last service is chosen at start
 
 			Field<ComboBox>(main, "cbService").SelectedIndex = 0;
 			Assert.Equal("Test Times", ((ItemControl)rows.Controls[0]).line1);

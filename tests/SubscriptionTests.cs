@@ -35,7 +35,7 @@ namespace NorlaVan.Tests
 		[Fact]
 		public void OrderedLatestIssueIsSentAndDownloaded()
 		{
-			Settings("", "City News=" + Register("City News"));
+			Settings("City News=" + Register("City News"));
 			AlvaLin main = StartMain();
 			ArrayList titles = Subscription(main, 1, false, true);
 
@@ -49,7 +49,7 @@ namespace NorlaVan.Tests
 		public void SubscribingAloneOrdersNothingAndLeavesTheOtherTitles()
 		{
 			string activation = Register("City News");
-			Settings("", "City News=" + activation);
+			Settings("City News=" + activation);
 			AlvaLin main = StartMain();
 			Subscription(main, 0, true, false);
 

@@ -23,7 +23,7 @@ namespace NorlaVan.Tests
 			string activation = Register("City News");
 			foreach (string cid in cids)
 				Post("change-subscription", activation, "<newspaper cid='" + cid + "' send-latest-issue='1'/>");
-			Settings("", "City News=" + activation);
+			Settings("City News=" + activation);
 			return activation;
 		}
 
@@ -69,7 +69,7 @@ namespace NorlaVan.Tests
 		[Fact]
 		public void ErrorCodeOfTheServiceEndsTheRunInTheStatusLine()
 		{
-			Settings("", "City News=999");
+			Settings("City News=999");
 			AlvaLin main = StartMain();
 			Update(main);
 

@@ -20,7 +20,7 @@ namespace NorlaVan.Stubs
 {
 	public class DeliveryService
 	{
-		public class Registration
+		class Registration
 		{
 			public string user;
 			public string service;
@@ -29,7 +29,7 @@ namespace NorlaVan.Stubs
 		}
 
 		// activation number -> Registration
-		public Hashtable registrations = new Hashtable();
+		Hashtable registrations = new Hashtable();
 		XmlDocument data = new XmlDocument();
 		Hashtable issues = new Hashtable();	// issue id -> bytes of the .npf
 		HttpListener listener = new HttpListener();
