@@ -27,6 +27,7 @@ namespace NorlaVan.Tests
 		protected static string program_folder = Path.GetDirectoryName(typeof(Options).Assembly.Location);
 		protected static string settings_file = Path.Combine(program_folder, "AlvaLin.properties");
 		DeliveryService stand_in;
+		AlvaLin main;
 		protected string url;
 		protected string downloads = Path.Combine(Path.GetTempPath(), "alvalin-" + Guid.NewGuid().ToString("N"));
 
@@ -47,6 +48,9 @@ namespace NorlaVan.Tests
 
 		public void Dispose()
 		{
+			// a run of the program's update ends first: its callbacks wait for the main window
+			if (main != null)
+				WaitFor(() => Field<object>(main, "status").ToString() == "INIT");
 			stand_in.Stop();
 			for (int i = Application.OpenForms.Count - 1; i >= 0; i--)
 				Application.OpenForms[i].Dispose();
@@ -80,7 +84,7 @@ namespace NorlaVan.Tests
 		/// </summary>
 		protected AlvaLin StartMain()
 		{
-			AlvaLin main = Program.Start();
+			main = Program.Start();
 			main.Show();
 			Pump();
 			return main;
