@@ -22,7 +22,6 @@ namespace NorlaVan.Stubs
 	{
 		class Registration
 		{
-			public string user;
 			public string service;
 			public ArrayList subscribed = new ArrayList();	// CIDs
 			public SortedList queue = new SortedList();		// message id -> title element
@@ -203,7 +202,6 @@ namespace NorlaVan.Stubs
 				else if (name == s.GetAttribute("name"))
 				{
 					Registration reg = new Registration();
-					reg.user = account.GetAttribute("user");
 					reg.service = name;
 					string activation = (next_activation++).ToString();
 					registrations[activation] = reg;
