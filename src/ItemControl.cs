@@ -24,6 +24,12 @@ namespace NorlaVan
 
 		bool selected = false;
 
+		// the arrows reach the main window's KeyDown, whichever row has the focus
+		protected override bool IsInputKey(Keys key)
+		{
+			return true;
+		}
+
 		public void select(bool v)
 		{
 			selected = v;

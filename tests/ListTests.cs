@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.IO;
 using System.Windows.Forms;
@@ -52,6 +53,24 @@ namespace NorlaVan.Tests
 				Key(main, Keys.Return);
 			Assert.False(File.Exists(m.message_file_name));
 			Assert.Equal("Test Times", ((ItemControl)rows.Controls[0]).line1);
+		}
+
+		[Fact]
+		public void ArrowsMoveTheSelectionWhileARowHasTheFocus()
+		{
+			Settings("City News=1");
+			string file = WriteIssue();
+			File.Copy(file, file.Replace("05-Mar", "06-Mar"));
+			AlvaLin main = StartMain();
+			Control row = Field<Panel>(main, "pMainScroll").Controls[0];
+			row.Focus();
+			Assert.True(row.Focused);
+
+			System.Windows.Forms.Message m = System.Windows.Forms.Message.Create(row.Handle, 0x100 /* WM_KEYDOWN */, (IntPtr)Keys.Down, IntPtr.Zero);
+			if (!row.PreProcessMessage(ref m))
+				row.WindowTarget.OnMessage(ref m);
+			Pump();
+			Assert.Equal(1, Field<int>(main, "file_index"));
 		}
 	}
 }
