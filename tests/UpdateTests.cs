@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Drawing;
 using System.IO;
 using System.Net;
@@ -64,6 +65,34 @@ namespace NorlaVan.Tests
 			Assert.Equal(evening, File.ReadAllBytes(Path.Combine(folder, "City Evening 11-Dec-26.npf")));
 			Assert.Empty(Directory.GetFiles(folder, "*.part"));
 			Assert.Equal(2, Field<Panel>(main, "pMainScroll").Controls.Count);
+		}
+
+		[Fact]
+		public void UpdateOnStartWithCellularDisallowedAsksTheAdaptersAndDownloads()
+		{
+			Order("CTDL");
+			File.WriteAllText(settings_file, File.ReadAllText(settings_file)
+				.Replace("<update-on-start>0", "<update-on-start>1").Replace("<allow-automatic-gprs>1", "<allow-automatic-gprs>0"));
+			ArrayList boxes = new ArrayList();
+			using (Timer watch = new Timer())
+			{
+				// a message box is noted and closed, so that the start goes on
+				watch.Interval = 100;
+				watch.Tick += delegate
+				{
+					foreach (Form f in Application.OpenForms)
+						if (f.GetType().Name == "MessageBoxForm" && f.Visible)
+						{
+							boxes.Add(Field<string>(f, "msgbox_text"));
+							f.BeginInvoke((MethodInvoker)f.Close);
+						}
+				};
+				watch.Start();
+				AlvaLin main = StartMain();
+				WaitFor(() => Field<object>(main, "status").ToString() == "INIT");
+			}
+			Assert.Empty(boxes);
+			Assert.True(File.Exists(Path.Combine(downloads, "CityNews", "City Daily 12-Dec-26.npf")));
 		}
 
 		[Fact]
