@@ -478,8 +478,6 @@ namespace NorlaVan
 			ArrayList npfs = new ArrayList();
 			ArrayList dates = new ArrayList();
 
-			pMainScroll.Controls.Clear();
-
 			try 
 			{
 				string [] files = Directory.GetFiles(folder, "*.npf");

@@ -1,4 +1,3 @@
-using System;
 using System.Collections;
 using System.IO;
 using System.Windows.Forms;
@@ -56,21 +55,19 @@ namespace NorlaVan.Tests
 		}
 
 		[Fact]
-		public void ArrowsMoveTheSelectionWhileARowHasTheFocus()
+		public void ArrowsMoveTheSelectionWhileARowHasTheFocusAlsoAfterTheListIsRefreshed()
 		{
 			Settings("City News=1");
 			string file = WriteIssue();
 			File.Copy(file, file.Replace("05-Mar", "06-Mar"));
 			AlvaLin main = StartMain();
-			Control row = Field<Panel>(main, "pMainScroll").Controls[0];
-			row.Focus();
-			Assert.True(row.Focused);
+			Field<Panel>(main, "pMainScroll").Controls[0].Focus();
 
-			System.Windows.Forms.Message m = System.Windows.Forms.Message.Create(row.Handle, 0x100 /* WM_KEYDOWN */, (IntPtr)Keys.Down, IntPtr.Zero);
-			if (!row.PreProcessMessage(ref m))
-				row.WindowTarget.OnMessage(ref m);
-			Pump();
+			Press(Keys.Down);
 			Assert.Equal(1, Field<int>(main, "file_index"));
+			main.Invoke(main.ListUpdateDelegate);	// as a download's end refreshes it
+			Press(Keys.Up);
+			Assert.Equal(0, Field<int>(main, "file_index"));
 		}
 	}
 }

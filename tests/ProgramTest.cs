@@ -185,6 +185,21 @@ namespace NorlaVan.Tests
 			Raise(c, "OnKeyDown", new KeyEventArgs(key));
 		}
 
+		/// <summary>
+		/// A key pressed on the phone: it goes to the window that has the focus (Mono's window system
+		/// knows it), through that control's key processing as the message loop runs it.
+		/// </summary>
+		protected static void Press(Keys key)
+		{
+			MethodInfo get_focus = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUI")
+				.GetMethod("GetFocus", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+			Control c = Control.FromHandle((IntPtr)get_focus.Invoke(null, null));
+			System.Windows.Forms.Message m = System.Windows.Forms.Message.Create(c.Handle, 0x100 /* WM_KEYDOWN */, (IntPtr)key, IntPtr.Zero);
+			if (!c.PreProcessMessage(ref m))
+				c.WindowTarget.OnMessage(ref m);
+			Pump();
+		}
+
 		protected static void Raise(Control c, string method, EventArgs e)
 		{
 			c.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, new object[] { e });
