@@ -121,11 +121,11 @@ namespace NorlaVan
 			{
 				// Same layout rule as in Resize: the list fills the space below the status panel
 				// when it is shown, otherwise below the control bar.
-				pMain.Height = Height - pStatus.Top - pStatus.Height ;
+				pMain.Height = ClientSize.Height - pStatus.Top - pStatus.Height ;
 				pMain.Top = pStatus.Top + pStatus.Height;
 			} else {
 				pMain.Top = pStatus.Top; 
-				pMain.Height = Height - pStatus.Top; 
+				pMain.Height = ClientSize.Height - pStatus.Top; 
 			}
 
 		
@@ -350,23 +350,23 @@ namespace NorlaVan
 
 		private void AlvaLin_Resize(object sender, System.EventArgs e)
 		{
-			pControl.Width = Width;
-			cbService.Width = Width - cbService.Left - 2;
+			pControl.Width = ClientSize.Width;
+			cbService.Width = ClientSize.Width - cbService.Left - 2;
 			
 			pStatus.Top = pControl.Height;
-			pStatus.Width = Width;
-			pbStatus.Width = Width - pbStatus.Left - 2;
+			pStatus.Width = ClientSize.Width;
+			pbStatus.Width = ClientSize.Width - pbStatus.Left - 2;
 			lStatus.Width = pbStatus.Width;
 
-			pMain.Width = Width - sbMain.Width;
+			pMain.Width = ClientSize.Width - sbMain.Width;
 			
 			if (pStatus.Visible)
 			{
-				pMain.Height = Height - pStatus.Top - pStatus.Height ;
+				pMain.Height = ClientSize.Height - pStatus.Top - pStatus.Height ;
 				pMain.Top = pStatus.Top + pStatus.Height;
 			} else {
 				pMain.Top = pStatus.Top; 
-				pMain.Height = Height - pStatus.Top; 
+				pMain.Height = ClientSize.Height - pStatus.Top; 
 			}
 
 			pMainScroll.Left = 0;
@@ -376,7 +376,7 @@ namespace NorlaVan
 			foreach (Control c in pMainScroll.Controls) c.Width = pMain.Width;
 
 			sbMain.Top = pMain.Top;
-			sbMain.Left = Width - sbMain.Width;
+			sbMain.Left = ClientSize.Width - sbMain.Width;
 			sbMain.Height = pMain.Height;
 			sbMain.Maximum = pMainScroll.Height;
 			sbMain.LargeChange = pMain.Height - 10;

@@ -431,9 +431,9 @@ namespace NorlaVan
 		private void AuthorizationForm_Resize(object sender, System.EventArgs e)
 		{
 			// Each box stretches to the form's right edge, less a 5-pixel margin.
-			tbUser.Width = Width - tbUser.Left - 5;
-			tbPassword.Width = Width - tbPassword.Left - 5;
-			tbClientName.Width = Width - tbClientName.Left - 5;
+			tbUser.Width = ClientSize.Width - tbUser.Left - 5;
+			tbPassword.Width = ClientSize.Width - tbPassword.Left - 5;
+			tbClientName.Width = ClientSize.Width - tbClientName.Left - 5;
 		}
 
 		private void menuClose_Click(object sender, System.EventArgs e)

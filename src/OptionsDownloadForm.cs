@@ -81,7 +81,7 @@ namespace NorlaVan
 
 		private void OptionsDownloadForm_Resize(object sender, System.EventArgs e)
 		{
-			linkDownloadFolder.Width = this.Width - linkDownloadFolder.Left;
+			linkDownloadFolder.Width = ClientSize.Width - linkDownloadFolder.Left;
 		}
 	}
 }

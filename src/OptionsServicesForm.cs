@@ -43,8 +43,8 @@ namespace NorlaVan
 
 		private void OptionsServicesForm_Resize(object sender, System.EventArgs e)
 		{
-			list.Width = this.Width;
-			list.Height = this.Height - list.Top;
+			list.Width = ClientSize.Width;
+			list.Height = ClientSize.Height - list.Top;
 		}
 
 		private void menuSelect_Click(object sender, System.EventArgs e)

@@ -79,8 +79,8 @@ namespace NorlaVan
         {
             page.Left = 0;
             page.Top = 0;
-            page.Width = this.Width;
-            page.Height = this.Height;
+            page.Width = ClientSize.Width;
+            page.Height = ClientSize.Height;
         }
 
         /// <summary>

@@ -42,9 +42,9 @@ namespace NorlaVan
 
 		private void SelectServiceForm_Resize(object sender, System.EventArgs e)
 		{
-			label.Width = this.Width;
-			list.Width = this.Width;
-			list.Height = this.Height - list.Top;
+			label.Width = ClientSize.Width;
+			list.Width = ClientSize.Width;
+			list.Height = ClientSize.Height - list.Top;
 		}
 
 		private void menuOK_Click(object sender, System.EventArgs e)

@@ -19,7 +19,7 @@ namespace NorlaVan
 		private void SubscribeTitleForm_Resize(object sender, System.EventArgs e)
 		{
 			// Centers cbAutomatic and left-aligns cbLatest with it.
-			cbAutomatic.Left = (this.Width - cbAutomatic.Width) / 2;
+			cbAutomatic.Left = (ClientSize.Width - cbAutomatic.Width) / 2;
 			cbLatest.Left = cbAutomatic.Left;
 		}
 

@@ -128,12 +128,12 @@ namespace NorlaVan
 		private void SubscriptionForm_Resize(object sender, System.EventArgs e)
 		{
 			cbCountry.Top = 0;
-			cbCountry.Width = Width - cbCountry.Left;
+			cbCountry.Width = ClientSize.Width - cbCountry.Left;
 
 			list.Left = 0;
 			list.Top = cbCountry.Height+1;
-			list.Width = Width;
-			list.Height = Height - list.Top;
+			list.Width = ClientSize.Width;
+			list.Height = ClientSize.Height - list.Top;
 		}
 
 		private void SubscriptionForm_Load(object sender, System.EventArgs e)

@@ -61,14 +61,14 @@ namespace NorlaVan
 			if (viewer != null)
 			{
 				viewer.Top = 0;
-				viewer.Height = this.Height;
-				viewer.Width = this.Width - sbViewer.Width;
+				viewer.Height = ClientSize.Height;
+				viewer.Width = ClientSize.Width - sbViewer.Width;
 				viewer.Left = 0;
 			}
 
 			sbViewer.Top = 0;
-			sbViewer.Height = this.Height;
-			sbViewer.Left = this.Width - sbViewer.Width;
+			sbViewer.Height = ClientSize.Height;
+			sbViewer.Left = ClientSize.Width - sbViewer.Width;
 		}
 	}
 }

@@ -69,5 +69,22 @@ namespace NorlaVan.Tests
 			Press(Keys.Up);
 			Assert.Equal(0, Field<int>(main, "file_index"));
 		}
+
+		[Fact]
+		public void LastIssueSelectedWithTheKeysShowsWholeInTheWindow()
+		{
+			Settings("City News=1");
+			string file = WriteIssue();
+			for (int day = 10; day < 21; day++)
+				File.Copy(file, file.Replace("05-Mar", day + "-Mar"));
+			AlvaLin main = StartMain();
+			Panel rows = Field<Panel>(main, "pMainScroll");
+			for (int i = 1; i < rows.Controls.Count; i++)
+				Key(main, Keys.Down);
+
+			Control row = rows.Controls[Field<int>(main, "file_index")];
+			Assert.Equal(rows.Controls.Count - 1, Field<int>(main, "file_index"));
+			Assert.True(main.RectangleToScreen(main.ClientRectangle).Contains(row.RectangleToScreen(row.ClientRectangle)));
+		}
 	}
 }
