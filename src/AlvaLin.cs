@@ -746,8 +746,8 @@ namespace NorlaVan
 		/// <summary>
 		/// Downloads only lQueue[0]. Each finished, skipped or failed message leads back here, and
 		/// this repeats until the queue is empty, which ends the run through CancelProcessSafe.
-		/// `current_url` picks which of the message's addresses to try and is reset only when a new
-		/// list run starts.
+		/// `current_url` picks which of the message's addresses to try and is reset when a new
+		/// message starts.
 		/// </summary>
 		void StartDownloading() 
 		{
@@ -761,6 +761,7 @@ namespace NorlaVan
 			try 
 			{
 				Message m = (Message)lQueue[0];
+				if (m!=status_params.message) current_url=0;
 				setCurrentMessage(m);
 
 				s = null;
@@ -1059,6 +1060,7 @@ namespace NorlaVan
 							{
 								if (stream!=null) stream.Close();
 								if (res!=null) res.Close();
+								if (current_file!=null) current_file.Close();
 							} catch (Exception){}
 
 							// try another url
@@ -1131,6 +1133,7 @@ namespace NorlaVan
 							{
 								if (stream!=null) stream.Close();
 								if (res!=null) res.Close();
+								if (current_file!=null) current_file.Close();
 							} catch (Exception){}
 
 							// try another url

@@ -202,7 +202,7 @@ namespace NorlaVan
 				}
 
 				// Registering a name that is already stored is refused before the server is
-				// contacted.
+				// contacted; the choice is cleared so a later register starts anew.
 				if( str_action == "universal-register" && service_name.Length > 0 )
 				{
 					foreach( Service s in Options.services )
@@ -210,6 +210,8 @@ namespace NorlaVan
 						if( s.Name == service_name )
 						{
 							MessageBox.Show("Service '" + service_name + "' already registered...");
+							service_name = "";
+							Cursor.Current = Cursors.Default;
 							return;
 						}
 					}

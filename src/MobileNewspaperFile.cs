@@ -46,9 +46,12 @@ namespace NorlaVan
 				Cursor.Current = Cursors.WaitCursor;
 			}
 
+			ZipInputStream ifs = null;
 			try
 			{
-				ZipInputStream ifs = new ZipInputStream(File.OpenRead(filename));
+				ifs = new ZipInputStream(File.OpenRead(filename));
+				xml = null;
+				n_pages = 0;
 				ZipEntry entry;
 				while ((entry = ifs.GetNextEntry()) != null)
 				{
@@ -85,6 +88,10 @@ namespace NorlaVan
 			}
 			catch (Exception e)
 			{
+				if (ifs != null)
+				{
+					ifs.Close();
+				}
 				if (waiting_cursor)
 				{
 					Cursor.Current = Cursors.Default;
@@ -108,6 +115,7 @@ namespace NorlaVan
 		{
 			filename = null;
 			xml = null;
+			n_pages = 0;
 			return true;
 		}
 

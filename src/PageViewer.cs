@@ -400,7 +400,7 @@ namespace NorlaVan
                         Bitmap bm2 = doc.getBitmap(s1, ref tr_color);
                         // With no background the foreground becomes the base image. With one, it
                         // is drawn over it using the transparent colour returned by getBitmap.
-                        if (s != null)
+                        if (s != null && s.Length > 0)
                         {
                             page.SetForegraundImage(bm2);
                             page.SetForegroundTrColor(tr_color);

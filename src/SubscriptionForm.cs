@@ -278,7 +278,7 @@ namespace NorlaVan
 			Cursor.Current = Cursors.Default;
 		}
 
-		void RequestChanges()
+		bool RequestChanges()
 		{
 			HttpWebRequest req = null;
 			WebResponse resp = null;
@@ -421,6 +421,8 @@ namespace NorlaVan
 					m += new_latest + " latest issues requested.\n\r";
 				}
 				need_update = new_latest>0;
+				Cursor.Current = Cursors.Default;
+				MessageBox.Show(m);
 
 			} catch( Exception e )
 			{
@@ -428,8 +430,10 @@ namespace NorlaVan
 				if( resp != null )
 					resp.Close();
 				MessageBox.Show("Error: " + e.Message);
+				return false;
 			}
 			Cursor.Current = Cursors.Default;
+			return true;
 		}
 
 		private void cbCountry_SelectedIndexChanged(object sender, System.EventArgs e)
@@ -497,7 +501,8 @@ namespace NorlaVan
 
 		private void menuOK_Click(object sender, System.EventArgs e)
 		{
-			// The server is contacted only when at least one title has a pending change.
+			// The server is contacted only when at least one title has a pending change. After a
+			// failed request the form stays open with the edits pending.
 			int num_changed = 0;
 			foreach( TitleEntry t in titles )
 			{
@@ -506,7 +511,8 @@ namespace NorlaVan
 			}
 			if( num_changed > 0 )
 			{
-				RequestChanges();
+				if( !RequestChanges() )
+					return;
 				need_update = true;
 			}
 			Close();

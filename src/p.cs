@@ -92,6 +92,7 @@ namespace NorlaVan {
     public void clear() {
       words.Clear();
       images.Clear();
+      ancors.Clear();
       Text = "";
     }
     public void AddImage (Image b, int width, Align a, Rectangle rect) {
@@ -158,6 +159,8 @@ namespace NorlaVan {
       p.text       = Text;
       p.width      = Width;
       p.me         = this;
+      // Marked busy before the thread starts, so a set_text right after this waits for it.
+      thread_is_done = false;
       thread       = new Thread(new ThreadStart(run));
       thread.Start();
     }
@@ -193,7 +196,7 @@ namespace NorlaVan {
         IMG_MARGIN += ie.rect.Height + margin;
       }
 
-      // The bold and underlined fonts are created on every layout and never disposed.
+      // The bold and underlined fonts are created on every layout and disposed at its end.
       Font fb     = new Font(Font.Name, Font.Size, FontStyle.Bold);
       Font fu     = new Font(Font.Name, Font.Size, FontStyle.Bold|FontStyle.Underline);
       Font cf     = Font;
@@ -354,6 +357,8 @@ namespace NorlaVan {
         }
       
         g.Dispose();
+        fb.Dispose();
+        fu.Dispose();
         // Two extra lines of height are kept below the last text line; images reaching lower are
         // not counted in the scroll range.
         view_height = y + line_height*2;
@@ -488,8 +493,8 @@ namespace NorlaVan {
                         int x = 0;
                         int xx = Width;
                         foreach (image_entry ie in images) {
-                            if ((ie.rect.Y + ie.rect.Height + MARGIN >= hry) &&
-                                (ie.rect.Y <= hry + line_height + MARGIN)) {
+                            if ((ie.rect.Y + ie.rect.Height + MARGIN >= item.y) &&
+                                (ie.rect.Y <= item.y + line_height + MARGIN)) {
                                 switch (ie.alignment) {
                                 case Align.Left:
                                     x = ie.rect.X + ie.rect.Width;
@@ -546,31 +551,30 @@ namespace NorlaVan {
     }
     
     private void onKeyDown(object sender, System.Windows.Forms.KeyEventArgs e) {
-      // Up and Down scroll by 24 pixels per step; setting a Value outside Minimum and Maximum
-      // throws ArgumentOutOfRangeException.
+      // Up and Down scroll by 24 pixels per step; every step stops at Minimum and Maximum.
       int[] data = {24};
       switch(e.KeyCode) {
       case System.Windows.Forms.Keys.Right :
         if (ScrollBar != null) {
-           ScrollBar.Value += ScrollBar.LargeChange;
+           ScrollBar.Value = Math.Min(ScrollBar.Maximum, ScrollBar.Value + ScrollBar.LargeChange);
           return;
         }
         break;
       case System.Windows.Forms.Keys.Left :
         if (ScrollBar != null) {
-          ScrollBar.Value -= ScrollBar.LargeChange;
+          ScrollBar.Value = Math.Max(ScrollBar.Minimum, ScrollBar.Value - ScrollBar.LargeChange);
           return;
         }
         break;
       case System.Windows.Forms.Keys.Down:
         for (int i = 0; i < data.Length; i++) {
-          ScrollBar.Value += data[i];
+          ScrollBar.Value = Math.Min(ScrollBar.Maximum, ScrollBar.Value + data[i]);
           Refresh();
         }
         break;
       case System.Windows.Forms.Keys.Up:
         for (int i = 0; i < data.Length; i++) {
-          ScrollBar.Value -= data[i];
+          ScrollBar.Value = Math.Max(ScrollBar.Minimum, ScrollBar.Value - data[i]);
           Refresh();
         }
         break;

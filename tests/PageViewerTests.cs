@@ -58,6 +58,9 @@ namespace NorlaVan.Tests
 				{
 					seen.Add(tv.ArticleText);
 					WaitFor(() => Placed(tv.viewer, "body"));
+					// the arrows scroll the short text to its ends and stop there
+					foreach (Keys key in new Keys[] { Keys.Up, Keys.Right, Keys.Down, Keys.Left })
+						Key(tv.viewer, key);
 					foreach (object image in Field<ArrayList>(tv.viewer, "images"))
 						seen.Add(new object[] { Field<Image>(image, "bitmap"), Field<Rectangle>(image, "src_rect") });
 					tv.Close();

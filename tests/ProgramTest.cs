@@ -114,7 +114,8 @@ namespace NorlaVan.Tests
 
 		/// <summary>
 		/// Stores an issue of "City News": two pages, red and blue images at half the size of the
-		/// page rect, and on page 1 an article with a text and an Image region.
+		/// page rect (page 2's as a foreground with an empty background), and on page 1 an article
+		/// with a text and an Image region.
 		/// </summary>
 		protected string WriteIssue()
 		{
@@ -124,7 +125,7 @@ namespace NorlaVan.Tests
 			ZipOutputStream zip = new ZipOutputStream(File.Create(file));
 			Entry(zip, "layout.xml", Encoding.UTF8.GetBytes("<newspaper title='Test Times' CID='TEST' version='3' date='05/03/2026' language='en'><pages>" +
 				"<page number='1' name='1' section='Front' rect='0 0 200 300' background='p1.png'/>" +
-				"<page number='2' name='2' section='News' rect='0 0 200 300' background='p2.png'/></pages><articles>" +
+				"<page number='2' name='2' section='News' rect='0 0 200 300' background='' foreground='p2.png'/></pages><articles>" +
 				"<article title='Test article' subtitle='' subsection='' byline='By Tester' dateline='' copyright=''>" +
 				"<regions><region guid='G1' role='Image' page='1' rect='20 40 100 80'/></regions><text>Article body text</text></article>" +
 				"</articles></newspaper>"));

@@ -7,7 +7,7 @@ namespace NorlaVan.Tests
 {
 	public class SubscriptionTests : ProgramTest
 	{
-		// File > Order/Subscribe, the title at index opened and set, then OK
+		// File > Order/Subscribe, the title at index opened and set, then OK and its summary box
 		ArrayList Subscription(AlvaLin main, int index, bool automatic, bool latest)
 		{
 			ArrayList titles = new ArrayList();
@@ -27,7 +27,8 @@ namespace NorlaVan.Tests
 					f.cbAutomatic.Checked = automatic;
 					f.cbLatest.Checked = latest;
 					Menu(f, "menuOK");
-				}))
+				})
+				.Answer("OK", new ArrayList()))
 				Menu(main, "menuOrderSubscribe");
 			return titles;
 		}
@@ -57,6 +58,38 @@ namespace NorlaVan.Tests
 			Assert.Equal("1", Post("get-titles", activation, "").SelectSingleNode("//newspaper[@cid='CTDL']/@subscribed").Value);
 			Assert.Empty(Post("get-titles", activation, "").SelectNodes("//newspaper[@cid!='CTDL'][@subscribed='1']"));
 			Assert.Equal("Norway", Options.my_country);
+		}
+
+		[Fact]
+		public void AFailedChangeKeepsTheFormOpenWithTheOrderPending()
+		{
+			string activation = Register("City News");
+			Settings("City News=" + activation);
+			AlvaLin main = StartMain();
+			ArrayList seen = new ArrayList();
+			using (new Driver()
+				.When<SubscriptionForm>(f =>
+				{
+					Raise(Field<ListView>(f, "list"), "OnItemActivate", null);
+					Post("unregister", activation, "");	// the service has dropped the phone
+					Menu(f, "menuOK");
+				})
+				.When<SubscribeTitleForm>(f =>
+				{
+					f.cbLatest.Checked = true;
+					Menu(f, "menuOK");
+				})
+				.Answer("OK", seen)
+				.When<SubscriptionForm>(f =>
+				{
+					seen.Add(f.need_update);
+					seen.Add(((TitleEntry)Field<ArrayList>(f, "titles")[0]).ordered);
+					Menu(f, "menuCancel");
+				}))
+				Menu(main, "menuOrderSubscribe");
+
+			Assert.Equal(new object[] { "Error: The service returned error code 1.", false, true }, seen.ToArray());
+			Assert.Equal("INIT", Field<object>(main, "status").ToString());
 		}
 	}
 }
