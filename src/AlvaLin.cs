@@ -637,7 +637,7 @@ namespace NorlaVan
 				return true;
 
 			// do not switch the connection automatically
-			bool wlan = false;
+			bool cellular = false;
 
 			try 
 			{
@@ -670,9 +670,9 @@ namespace NorlaVan
 
 						int Type = (int)pAdapterInfo[416];
 
-						// `wlan` is true when the first adapter looks like a cellular link. Only
+						// `cellular` is true when the first adapter looks like a cellular link. Only
 						// the first adapter record in the buffer is inspected.
-						wlan = Name.IndexOf("Cellular")>=0 || Type==23;
+						cellular = Name.IndexOf("Cellular")>=0 || Type==23;
 
 						break;
 					
@@ -681,13 +681,13 @@ namespace NorlaVan
 				};
 			} catch (Exception e) 
 			{
-				// On failure `wlan` stays false, so the automatic update is allowed.
+				// On failure `cellular` stays false, so the automatic update is allowed.
 				MessageBox.Show("Error:"+e.Message);
 			}
 
 			// Automatic updates run only when the connection is not judged cellular, unless the
 			// user allows automatic GPRS.
-			return !wlan;
+			return !cellular;
 		}
 
 		/* BEGIN for allow screen turn off */
