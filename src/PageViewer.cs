@@ -163,24 +163,24 @@ namespace NorlaVan
             {
                 if (node.Name == "articles")
                 {
-                    foreach (XmlNode arcticles in node.ChildNodes)
+                    foreach (XmlNode article in node.ChildNodes)
                     {
-                        if (arcticles.Name == "article")
+                        if (article.Name == "article")
                         {
                             bool added = false;
 
-                            foreach (XmlNode article in arcticles.ChildNodes)
+                            foreach (XmlNode child in article.ChildNodes)
                             {
-                                if (article.Name == "regions")
+                                if (child.Name == "regions")
                                 {
-                                    foreach (XmlNode region in article.ChildNodes)
+                                    foreach (XmlNode region in child.ChildNodes)
                                     {
                                         if ( region.Name == "region" && 
                                              region.Attributes["page"].Value == page_number)
                                         {
-                                            MenuItemWithParam item = new MenuItemWithParam(arcticles);
+                                            MenuItemWithParam item = new MenuItemWithParam(article);
 
-                                            string s = arcticles.Attributes["title"].Value;
+                                            string s = article.Attributes["title"].Value;
                                             s = s.Replace("\r", " ");
                                             s = s.Replace("\n", " ");
                                             s = s.Replace("  ", " ");
