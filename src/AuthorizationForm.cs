@@ -269,7 +269,7 @@ namespace NorlaVan
 				resend_issues.InnerText = "0";
 				req_node.AppendChild(resend_issues);
 
-				ServicePointManager.CertificatePolicy = new AcceptServerSSLError();
+				ServicePointManager.CertificatePolicy = new RejectServerSSLError();
 				req = (HttpWebRequest)WebRequest.Create(Options.service_url);
 				req.UserAgent = "AlvaLin Mobile";
 				req.ContentType = "text/xml;charset=\"utf-8\"";
@@ -444,7 +444,7 @@ namespace NorlaVan
 		}
 	}
 
-	public class AcceptServerSSLError : ICertificatePolicy 
+	public class RejectServerSSLError : ICertificatePolicy 
 	{ 
 		public enum CertificateProblem : long 
 		{ 

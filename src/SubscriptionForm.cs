@@ -179,7 +179,7 @@ namespace NorlaVan
 				nd_activation_number.InnerText = service.ActivationNumber;
 				nd_authentication.AppendChild(nd_activation_number);
 
-				ServicePointManager.CertificatePolicy = new AcceptServerSSLError();
+				ServicePointManager.CertificatePolicy = new RejectServerSSLError();
 				req = (HttpWebRequest)WebRequest.Create(Options.service_url);
 				req.UserAgent = "AlvaLin Mobile";
 				req.ContentType = "text/xml;charset=\"utf-8\"";
@@ -355,7 +355,7 @@ namespace NorlaVan
 					}
 				}
 
-				ServicePointManager.CertificatePolicy = new AcceptServerSSLError();
+				ServicePointManager.CertificatePolicy = new RejectServerSSLError();
 				req = (HttpWebRequest)WebRequest.Create(Options.service_url);
 				req.UserAgent = "AlvaLin Mobile";
 				req.ContentType = "text/xml;charset=\"utf-8\"";
