@@ -15,7 +15,7 @@ namespace NorlaVan
 	/// </summary>
 	public class MobileNewspaperFile
 	{
-		private enum S {HEADER, PNG_HEADER, DONE, PNG_CHUNK_LENGTH, PNG_CHUNK_TYPE, PNG_CHUNK_DATA, PNG_CHUNK_CRC};
+		private enum PngState {HEADER, PNG_HEADER, DONE, PNG_CHUNK_LENGTH, PNG_CHUNK_TYPE, PNG_CHUNK_DATA, PNG_CHUNK_CRC};
 		private string filename;
 		public XmlDocument xml;
 		private int n_pages;
@@ -313,7 +313,7 @@ namespace NorlaVan
 						// STATE MACHINE:
 						// We read data for PNG image.
 						// During reading of PLTE chunk we get BG color from it
-						S state = S.HEADER;
+						PngState state = PngState.HEADER;
 						int state_pos = 0;
 						string header = "";
 						uint chunk_length = 0;
@@ -334,18 +334,18 @@ namespace NorlaVan
 								byte b = buffer[i];
 								switch(state)
 								{
-									case S.HEADER:
+									case PngState.HEADER:
 										if (b == 0x89)
 										{
-											state = S.PNG_HEADER;
+											state = PngState.PNG_HEADER;
 										}
 										else
 										{
-											state = S.DONE;		// Cannot recognize (yet we will pass it as is)
+											state = PngState.DONE;		// Cannot recognize (yet we will pass it as is)
 										}
 										break;
 
-									case S.PNG_HEADER:
+									case PngState.PNG_HEADER:
 										// Seven signature bytes follow 0x89, and only the first
 										// three are checked against "PNG". If they differ,
 										// state_pos runs past 7 and the rest passes through
@@ -358,14 +358,14 @@ namespace NorlaVan
 										{
 											if (header == "PNG")
 											{
-												state = S.PNG_CHUNK_LENGTH;
+												state = PngState.PNG_CHUNK_LENGTH;
 												chunk_length = 0;
 												state_pos = 0;
 											}
 										}
 										break;
 
-									case S.PNG_CHUNK_LENGTH:
+									case PngState.PNG_CHUNK_LENGTH:
 										// Four big-endian bytes: 00 00 00 0D gives a length of 13.
 										chunk_length <<= 8;
 										chunk_length |= b;
@@ -373,20 +373,20 @@ namespace NorlaVan
 										{
 											chunk_type = "";
 											state_pos = 0;
-											state = S.PNG_CHUNK_TYPE;
+											state = PngState.PNG_CHUNK_TYPE;
 										}
 										break;
 
-									case S.PNG_CHUNK_TYPE:
+									case PngState.PNG_CHUNK_TYPE:
 										chunk_type += (char)b;
 										if (++state_pos == 4)
 										{
 											state_pos = 0;
-											state = S.PNG_CHUNK_DATA;
+											state = PngState.PNG_CHUNK_DATA;
 										}
 										break;
 
-									case S.PNG_CHUNK_DATA:
+									case PngState.PNG_CHUNK_DATA:
 										if (chunk_type == "PLTE")		// Palette - 3 bytes per color : 
 										{
 											// Only state_pos 0 to 2 are handled, so bg_color takes
@@ -414,16 +414,16 @@ namespace NorlaVan
 										if (++state_pos == chunk_length)
 										{
 											state_pos = 0;
-											state = S.PNG_CHUNK_CRC;
+											state = PngState.PNG_CHUNK_CRC;
 										}
 										break;
 
-									case S.PNG_CHUNK_CRC:
+									case PngState.PNG_CHUNK_CRC:
 										// Not used yet
 										if (++state_pos == 4)
 										{
 											state_pos = 0;
-											state = S.PNG_CHUNK_LENGTH;
+											state = PngState.PNG_CHUNK_LENGTH;
 										}
 										break;
 
