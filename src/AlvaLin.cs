@@ -626,8 +626,7 @@ namespace NorlaVan
 			if (mi!=null) {
 				Service s = (Service) mi.getParam();
             string app = "\\windows\\iexplore.exe";
-            string s1 = s.Url;
-            ProcessManager.CreateProcess(app, s1, null);
+            ProcessManager.CreateProcess(app, s.Url, null);
 			}
 		}
 
@@ -668,7 +667,7 @@ namespace NorlaVan
 						string Mac = "";
 						for (int i=432; pAdapterInfo[i]!=0; i++) Mac = Mac + (Char)pAdapterInfo[i];
 
-						int Type = (int)pAdapterInfo[416];
+						int Type = pAdapterInfo[416];
 
 						// `cellular` is true when the first adapter looks like a cellular link. Only
 						// the first adapter record in the buffer is inspected.

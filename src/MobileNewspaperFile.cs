@@ -252,7 +252,7 @@ namespace NorlaVan
 						}
 						ms.Write(buffer, 0, wrote);
 					}
-					ms.Seek(0, 0);
+					ms.Seek(0, SeekOrigin.Begin);
 				
 					byte[] binry = ms.ToArray();
 					ms.Close();
@@ -435,7 +435,7 @@ namespace NorlaVan
 							ms.Write(buffer, 0, wrote);
 						}
 
-						ms.Seek(0, 0);
+						ms.Seek(0, SeekOrigin.Begin);
 
 						res = new Bitmap(ms);
 						ms.Close();
@@ -445,9 +445,8 @@ namespace NorlaVan
 					}
 				}
 			}
-			catch (Exception e)
+			catch (Exception)
 			{
-				string dummy = e.Message;
 				res = null;
 			}
 

@@ -326,7 +326,7 @@ namespace NorlaVan
                                 // Scale from page coordinates to bitmap pixels. For example, a
                                 // 1200-pixel bitmap with a page rect width of 2400 gives m = 0.5,
                                 // so region 100 200 400 300 becomes 50 100 200 150.
-                                double m = (double)this.page.image.Width / (double)r.Width;
+                                double m = (double)this.page.image.Width / r.Width;
 
                                 Rectangle g = new Rectangle(
                                     (int)(int.Parse(t[0]) * m),
@@ -385,8 +385,7 @@ namespace NorlaVan
                     s = page_node.Attributes["background"].Value;
                     if (s.Length > 0)
                     {
-                        System.Drawing.Bitmap bm1 = doc.getBitmap(s);
-                        page.SetImage(bm1);
+                        page.SetImage(doc.getBitmap(s));
                     }
                 }
 

@@ -456,11 +456,9 @@ namespace NorlaVan {
             }
         }
 
-        ViewerControl parent = (ViewerControl)this;
-
         int sy;
         SizeF s = g.MeasureString("H", Font);
-        parent.line_height = (int)s.Height;
+        line_height = (int)s.Height;
 
         lock (this) {
 
