@@ -31,7 +31,7 @@ namespace NorlaVan {
     public Rectangle rect = new Rectangle(0,0,0,0);
   }
 	/// <summary>
-	/// Summary description for UserControl1.
+	/// Shows an article's text, with its links, rules and images, scrolled by the given scroll bar.
 	/// </summary>
 	public class ViewerControl : System.Windows.Forms.Control {
     /// <summary>
